@@ -4,7 +4,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Windows.Forms;
 using AppliedClasses;
-using DigestLib;
 using Timer = System.Windows.Forms.Timer;
 // ReSharper disable RedundantCast
 // ReSharper disable UseNullPropagation
