@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
+using static SharedTests.Dialogs;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -54,20 +55,6 @@ namespace VELMEVIK.Tests
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(Goods().GetXml());
             return xml;
-        }
-
-        /// <summary>Acts on the first form that opens (a dialog or a message box) from a timer on the UI thread.</summary>
-        private static void OnDialog(Action<Form> act)
-        {
-            Timer t = new Timer { Interval = 200 };
-            t.Tick += (s, e) =>
-            {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault();
-                if (f == null) return;
-                t.Stop();
-                act(f);
-            };
-            t.Start();
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace garmenia
 {
-    public class BrowserModule : UserControl
+    public class BrowserModule : UserControl, IModuleSb
     {
         public readonly HelperLib CrMod;
 

@@ -53,9 +53,7 @@ namespace garmenia
                 string s;
                 try
                 {
-                    // Reads row 0 of table 0, not of MESSAGE, so it relies on MESSAGE being the
-                    // first table.
-                    s = ds.Tables[0].Rows[0]["INFO"].ToString() + "\r\n" + ds.Tables[0].Rows[0]["FULL"].ToString();
+                    s = ds.Tables["MESSAGE"].Rows[0]["INFO"].ToString() + "\r\n" + ds.Tables["MESSAGE"].Rows[0]["FULL"].ToString();
                 }
                 catch (System.Exception ex)
                 { s = "(view)" + ex.Message; }
@@ -187,9 +185,8 @@ namespace garmenia
                     {
                         for (var i = 0; i < arrFile.Length; i++)
                         {
-                            // Matches by substring: setting "Id" also replaces a line
-                            // "UserId=...". Duplicate matches all receive the new value.
-                            if (arrFile[i].Contains(sParamName + "="))
+                            // Duplicate lines of the parameter all receive the new value.
+                            if (arrFile[i].StartsWith(sParamName + "="))
                             {
                                 sw.WriteLine(sParamName + "=" + sValue);
                                 bFnd = true;
@@ -242,12 +239,10 @@ namespace garmenia
                 string s;
                 while ((s = sr.ReadLine()) != null)
                 {
-                    if (s.Contains(sParamName + "="))
+                    if (s.StartsWith(sParamName + "="))
                     {
                         sr.Close();
                         sr.Dispose();
-                        // Assumes the name starts the line: for "Width=120" this gives "120", but
-                        // a substring match elsewhere in the line returns the wrong slice.
                         return s.Substring(sParamName.Length + 1);
                     }
                 }

@@ -60,19 +60,20 @@ namespace garmenia {
         }
 
         /// <summary>
-        /// Copies the session for another library file. The check tests this instance's LibFile,
-        /// not the libFile argument.
+        /// Copies the session for another library file.
         /// </summary>
         public ParamLib Create(string libFile)
         {
-            if (string.IsNullOrWhiteSpace(LibFile)) throw new System.ArgumentException("libFile");
+            if (string.IsNullOrWhiteSpace(libFile)) throw new System.ArgumentException("libFile");
 
             var appUser = new AppliedUserInfo()
             {
                 AppliedSystem = this._system,
                 User = this._user
             };
-           return new ParamLib(appUser, BsPaths, Certificate, Connection, libFile);
+           var p = new ParamLib(appUser, BsPaths, Certificate, Connection, libFile);
+           p.SetPermit(_listTask);
+           return p;
         }
 
         public void Dispose()
