@@ -187,6 +187,7 @@ namespace CaltaBex
 
         private void AddNewElem(string sID, string sValue)
         {
+            int count = Items.Count;
             switch (_comboType)
             {
                 case WorkTypes.TextValue:
@@ -207,9 +208,8 @@ namespace CaltaBex
                     }
             }
             // The arrays must already have a slot at Items.Count - 1. Callers size them before
-            // adding. In TextOnly an empty name adds no item, yet the slot of the last existing
-            // item is overwritten.
-            if (Items.Count > 0)
+            // adding. In TextOnly an empty name adds no item, so no slot is written.
+            if (Items.Count > count)
             {
                 _arrID[Items.Count - 1] = sID;
                 _arrText[Items.Count - 1] = sValue;
@@ -598,8 +598,8 @@ namespace CaltaBex
         {
             // Items may have been added straight to Items, for example by the designer, without
             // loadList. On the first text change the code and name arrays are rebuilt by splitting
-            // each item at Divider. An item without the divider yields only one part, so f[1]
-            // throws there, and this runs before the _ignoreTextBoxEvent check.
+            // each item at Divider. An item without the divider yields only one part and is left
+            // without code and name. This runs before the _ignoreTextBoxEvent check.
             if (Items.Count > 0 && _arrID == null && _arrText == null && _comboType != WorkTypes.TextOnly)
             {
                 _arrID = new string[Items.Count];
@@ -608,7 +608,7 @@ namespace CaltaBex
                 {
                     string[] d = { Divider };
                     string[] f = Items[i1].ToString().Split(d, StringSplitOptions.None);
-                    if (f.Length > 0)
+                    if (f.Length > 1)
                     {
                         if (_comboType == WorkTypes.ValueText)
                         {
