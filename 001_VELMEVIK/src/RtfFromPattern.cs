@@ -331,7 +331,7 @@ namespace VELMEVIK
                             // sReplace stays null when there are no records, and Replace with null
                             // removes the whole block.
                             sReplace += sEndScan;
-                            // Field lookups inside the block take the first match, so removing
+                            // Field lookups inside the block look in the first record, so removing
                             // each record after its pass lets the next pass see the next record.
                             // ChildNodes[0] is taken to be the root element. @COUNT inside the
                             // block counts only what remains: with 3 records the passes see 3, 2,
@@ -367,9 +367,9 @@ namespace VELMEVIK
                     }
                     else
                     {
-                        // SelectSingleNode takes the first matching record. A missing node leaves
-                        // sResult null.
-                        XmlNode textNode = xml.SelectSingleNode("/NewDataSet/" + sV + sPath);
+                        // The field is looked up in the first record alone ("[1]"). A field that
+                        // record lacks (GetXml leaves a null column out) leaves sResult null.
+                        XmlNode textNode = xml.SelectSingleNode("/NewDataSet/" + sV + "[1]" + sPath);
                         if (textNode != null)
                             sResult = textNode.FirstChild == null ? "" : textNode.FirstChild.Value;
                     }
@@ -450,7 +450,7 @@ namespace VELMEVIK
                             int res = CreateRtfFile(sr, sSubPattern.ToString(), xmlClone, ref rowNum, ref sErr);
                             if (res < 0) return -1;
                             // As in the in-memory version, the rendered record is removed so the
-                            // next pass's first-match lookups hit the following record.
+                            // next pass's first-record lookups hit the following record.
                             xmlClone.ChildNodes[0].RemoveChild(xn);
                         }
                         // With no records the body is still rendered once against an empty
@@ -512,7 +512,7 @@ namespace VELMEVIK
                     }
                     else
                     {
-                        XmlNode textNode = xml.SelectSingleNode("/NewDataSet/" + sV + sPath);
+                        XmlNode textNode = xml.SelectSingleNode("/NewDataSet/" + sV + "[1]" + sPath);
                         if (textNode != null)
                             sResult = textNode.FirstChild == null ? "" : textNode.FirstChild.Value;
                     }

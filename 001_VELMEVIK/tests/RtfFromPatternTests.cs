@@ -18,6 +18,9 @@ namespace VELMEVIK.Tests
         private static readonly Encoding Cp1251 = Encoding.GetEncoding(1251);
         private const string Template = "{\\rtf1 ~*Report:Title*~\\par Всего: ~*Item:@COUNT*~\\par\n~*begscan(Item)*~~*@ROWNUM*~. ~*Item:Name*~ — ~*Item:Qty*~\\par\n~*endscan(Item)*~}";
         private const string Expected = "{\\rtf1 Остатки\\par Всего: 2\\par\n1. Бумага — 12\\par\n2. Скрепки — 300\\par\n}";
+        // A null field is left out of its record by GetXml: it must stay empty, not take a later record's value.
+        private const string NullFieldTemplate = "{\\rtf1 ~*begscan(Line)*~~*Line:Goods*~=~*Line:Qty*~;~*endscan(Line)*~}";
+        private const string NullFieldExpected = "{\\rtf1 a=1;b=;c=3;}";
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "velmevik-" + Guid.NewGuid().ToString("N"));
 
         public RtfFromPatternTests()
@@ -50,11 +53,28 @@ namespace VELMEVIK.Tests
             return ds;
         }
 
-        private static XmlDocument GoodsXml()
+        private static DataSet LinesWithNull()
+        {
+            DataSet ds = new DataSet();
+            DataTable line = ds.Tables.Add("Line");
+            line.Columns.Add("Goods");
+            line.Columns.Add("Qty");
+            line.Rows.Add("a", "1");
+            line.Rows.Add("b", DBNull.Value);
+            line.Rows.Add("c", "3");
+            return ds;
+        }
+
+        private static XmlDocument ToXml(DataSet ds)
         {
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml(Goods().GetXml());
+            xml.LoadXml(ds.GetXml());
             return xml;
+        }
+
+        private static XmlDocument GoodsXml()
+        {
+            return ToXml(Goods());
         }
 
         [Fact]
@@ -64,6 +84,8 @@ namespace VELMEVIK.Tests
             string err = null;
             Assert.Equal(1, RtfFromPattern.GenerateRtfFile(WriteTemplate(Template), Goods(), result, ref err));
             Assert.Equal(Expected, File.ReadAllText(result, Cp1251));
+            Assert.Equal(1, RtfFromPattern.GenerateRtfFile(WriteTemplate(NullFieldTemplate), LinesWithNull(), result, ref err));
+            Assert.Equal(NullFieldExpected, File.ReadAllText(result, Cp1251));
         }
 
         [Fact]
@@ -85,6 +107,8 @@ namespace VELMEVIK.Tests
             string err = null;
             Assert.Equal(1, RtfFromPattern.GenerateRtfFile(WriteTemplate(Template), GoodsXml(), result, ref err));
             Assert.Equal(Expected, File.ReadAllText(result, Cp1251));
+            Assert.Equal(1, RtfFromPattern.GenerateRtfFile(WriteTemplate(NullFieldTemplate), ToXml(LinesWithNull()), result, ref err));
+            Assert.Equal(NullFieldExpected, File.ReadAllText(result, Cp1251));
         }
 
         [Fact]
