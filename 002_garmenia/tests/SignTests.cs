@@ -11,28 +11,26 @@ using Xunit;
 namespace SigningTests
 {
     /// <summary>
-    /// Test certificates made with openssl: a self-signed signer (added with its key to Mono's My store by certmgr)
-    /// and a certificate issued by a test CA (the CA in the CurrentUser CA store).
+    /// Fixed test certificates in certs/, valid until 2046: a self-signed signer (added with its key to Mono's My store by certmgr)
+    /// and a certificate issued by a test CA (the CA in the CurrentUser CA store). Made once with openssl (req -x509 -days 7300,
+    /// x509 -req -CA, pkcs12 -export -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1) from 2048-bit
+    /// keys whose numbers are all full length: Mono's store drops a key whose private exponent is a byte shorter
+    /// ("Incomplete private key - missing CRT").
     /// </summary>
     public class Certificates : IDisposable
     {
+        private static readonly string Certs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certs");
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "sign-" + Guid.NewGuid().ToString("N"));
-        public readonly string Name = "Иванов Иван Иванович " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly string Name = "Иванов Иван Иванович тест";
         public readonly X509Certificate2 Self, Issued, Ca;
 
         public Certificates()
         {
             Directory.CreateDirectory(Dir);
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -utf8 -keyout self.key -out self.crt -subj \"/CN=" + Name + "/SN=Иванов/givenName=Иван Иванович\"");
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -utf8 -keyout ca.key -out ca.crt -subj \"/CN=Тестовый УЦ\"");
-            Run("openssl", "req -newkey rsa:2048 -nodes -utf8 -keyout user.key -out user.csr -subj \"/CN=Петров П. П./SN=Петров/givenName=Пётр Петрович\"");
-            Run("openssl", "x509 -req -days 30 -in user.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out user.crt");
-            foreach (string nm in new[] { "self", "user" })
-                Run("openssl", "pkcs12 -export -in " + nm + ".crt -inkey " + nm + ".key -out " + nm + ".pfx -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-            Run("certmgr", "-add -c -p test My self.pfx");
-            Self = new X509Certificate2(Path.Combine(Dir, "self.pfx"), "test");
-            Issued = new X509Certificate2(Path.Combine(Dir, "user.pfx"), "test");
-            Ca = new X509Certificate2(Path.Combine(Dir, "ca.crt"));
+            Run("certmgr", "-add -c -p test My \"" + Path.Combine(Certs, "self.pfx") + "\"");
+            Self = new X509Certificate2(Path.Combine(Certs, "self.pfx"), "test");
+            Issued = new X509Certificate2(Path.Combine(Certs, "user.pfx"), "test");
+            Ca = new X509Certificate2(Path.Combine(Certs, "ca.crt"));
             Store(StoreName.CertificateAuthority, s => s.Add(Ca));
         }
 
