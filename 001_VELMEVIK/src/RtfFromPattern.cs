@@ -267,9 +267,14 @@ namespace VELMEVIK
                 return -1;
             }
             // On a template error, the result file keeps whatever was written before the error.
-            int res = CreateRtfFile(sw, sPattern, xml, ref rowNum, ref sErr);
-            sw.Close();
-            return res;
+            try
+            {
+                return CreateRtfFile(sw, sPattern, xml, ref rowNum, ref sErr);
+            }
+            finally
+            {
+                sw.Close();
+            }
         }
 
         private static string CreateRtfMemory(string sPattern, XmlNode xml, ref int rowNum, ref string sErr)
@@ -398,8 +403,13 @@ namespace VELMEVIK
                 // between that tag and this one can be written.
                 int curpos1 = curpos;
                 curpos = FastIndexOf(sPattern, "*~", i + 1, false);
+                // An unterminated "~*" stops processing, and the rest of the pattern from the end
+                // of the previous tag is written unchanged.
                 if (curpos <= 0)
+                {
+                    curpos = curpos1;
                     break;
+                }
 
                 StringBuilder s = SubStringBuilder(sPattern, i, curpos - i + 2);
 
@@ -425,7 +435,9 @@ namespace VELMEVIK
 
                     string sEndScan = "~*endscan(" + sRowName + ")*~";
 
-                    curpos = FastIndexOf(sPattern, sEndScan, 0, false);
+                    // The endscan is searched after this begscan, so a later block with the same
+                    // name is closed by its own endscan.
+                    curpos = FastIndexOf(sPattern, sEndScan, i, false);
                     if (curpos <= 0)
                     {
                         sErr = "Ошибка в шаблоне, найден begscan без endscan: " + s;
@@ -450,15 +462,19 @@ namespace VELMEVIK
                             int res = CreateRtfFile(sr, sSubPattern.ToString(), xmlClone, ref rowNum, ref sErr);
                             if (res < 0) return -1;
                             // As in the in-memory version, the rendered record is removed so the
-                            // next pass's first-record lookups hit the following record.
-                            xmlClone.ChildNodes[0].RemoveChild(xn);
+                            // next pass's first-record lookups hit the following record. The
+                            // document may start with a declaration or a comment, so the record is
+                            // removed from the root element.
+                            xmlClone.DocumentElement.RemoveChild(xn);
                         }
-                        // With no records the body is still rendered once against an empty
-                        // document, so fields write nothing, @COUNT gives 0 and @ROWNUM still
-                        // takes numbers. The in-memory version drops the block instead.
+                        // With no records the body is still rendered once against a document
+                        // that holds only the root element, so fields write nothing, @COUNT gives
+                        // 0, @ROWNUM still takes numbers and a nested block finds no records. The
+                        // in-memory version drops the block instead.
                         if (textNodeList.Count == 0)
                         {
                             XmlDocument xmlCloneEmpty = new XmlDocument();
+                            xmlCloneEmpty.LoadXml("<NewDataSet />");
                             int res = CreateRtfFile(sr, sSubPattern.ToString(), xmlCloneEmpty, ref rowNum, ref sErr);
                             if (res < 0) return -1;
                         }

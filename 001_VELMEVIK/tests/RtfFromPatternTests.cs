@@ -109,6 +109,18 @@ namespace VELMEVIK.Tests
             Assert.Equal(Expected, File.ReadAllText(result, Cp1251));
             Assert.Equal(1, RtfFromPattern.GenerateRtfFile(WriteTemplate(NullFieldTemplate), ToXml(LinesWithNull()), result, ref err));
             Assert.Equal(NullFieldExpected, File.ReadAllText(result, Cp1251));
+
+            Func<string, XmlDocument, string> render = (template, xml) =>
+            {
+                Assert.Equal(1, RtfFromPattern.GenerateRtfFile(WriteTemplate(template), xml, result, ref err));
+                return File.ReadAllText(result, Cp1251);
+            };
+            XmlDocument declared = new XmlDocument();
+            declared.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><!-- остатки -->" + Goods().GetXml());
+            Assert.Equal(Expected, render(Template, declared));
+            Assert.Equal("Бумага;Скрепки;|12;300;", render("~*begscan(Item)*~~*Item:Name*~;~*endscan(Item)*~|~*begscan(Item)*~~*Item:Qty*~;~*endscan(Item)*~", GoodsXml()));
+            Assert.Equal("[xy]", render("[~*begscan(None)*~x~*begscan(Item)*~~*Item:Name*~~*endscan(Item)*~y~*endscan(None)*~]", GoodsXml()));
+            Assert.Equal("Остатки, ~* без конца", render("~*Report:Title*~, ~* без конца", GoodsXml()));
         }
 
         [Fact]
