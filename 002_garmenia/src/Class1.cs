@@ -277,6 +277,9 @@ namespace garmenia
                 dwParam = 0;
                 result.Add(sbContainerName.ToString());
                 WriteToLog("add container names: " + sbContainerName.ToString());
+                // Each call leaves the length of the name it returned, so the buffer's size is given
+                // again for a longer name that follows.
+                providerNameLength = (uint)capacity;
             }
             WriteToLog("end cycle : CryptGetProvParam 2");
             if (hProv != IntPtr.Zero)
@@ -322,8 +325,8 @@ namespace garmenia
                 dsp.Add(ss);
                 dspKeys.Add(t);
             }
+            using (FrmSelectCert frm = new FrmSelectCert())
             {
-                FrmSelectCert frm = new FrmSelectCert();
                 frm.Initial(dsp);
                 if (frm.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
@@ -346,6 +349,8 @@ namespace garmenia
             IntPtr cryptProvHandle = IntPtr.Zero;
             IntPtr certContext;
             uint certDataLen = 0;
+            // The certificate is linked to the key spec under which the key was found.
+            CryptoImport.KeySpecifier keySpec = CryptoImport.KeySpecifier.AT_SIGNATURE;
             WriteToLog("start function: CryptAcquireContext");
             if (!CryptoImport.CryptAcquireContext(ref verifyContext, nmKey, Provider, ProviderType, 0))
             {
@@ -372,6 +377,7 @@ namespace garmenia
                         CryptoImport.CryptReleaseContext(verifyContext, 0);
                     return null;
                 }
+                keySpec = CryptoImport.KeySpecifier.AT_KEYEXCHANGE;
                 WriteToLog("end function: CryptGetUserKey");
             }
             WriteToLog("end function: CryptGetUserKey");
@@ -428,7 +434,7 @@ namespace garmenia
                 dwFlags = 0,
                 cProvParam = 0,
                 rgProvParam = IntPtr.Zero,
-                dwKeySpec = CryptoImport.KeySpecifier.AT_KEYEXCHANGE
+                dwKeySpec = keySpec
             };
             WriteToLog("start function: AllocHGlobal");
             IntPtr ptrStr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptoImport.CRYPT_KEY_PROV_INFO)));
@@ -439,6 +445,8 @@ namespace garmenia
             if (!CryptoImport.CertSetCertificateContextProperty(certContext, CERT_KEY_PROV_INFO_PROP_ID, 0, ptrStr))
             {
                 error = ShowWin32(Marshal.GetLastWin32Error());
+                Marshal.DestroyStructure(ptrStr, typeof(CryptoImport.CRYPT_KEY_PROV_INFO));
+                Marshal.FreeHGlobal(ptrStr);
                 if (certContext != IntPtr.Zero)
                     CryptoImport.CertFreeCertificateContext(certContext);
 
@@ -450,6 +458,9 @@ namespace garmenia
                 return null;
             }
             WriteToLog("end function: CertSetCertificateContextProperty");
+            // The property keeps its own copy of the structure and its strings.
+            Marshal.DestroyStructure(ptrStr, typeof(CryptoImport.CRYPT_KEY_PROV_INFO));
+            Marshal.FreeHGlobal(ptrStr);
             X509Certificate2 x509 = new X509Certificate2(certContext);
             //Удаление
             WriteToLog("free context");

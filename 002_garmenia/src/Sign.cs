@@ -210,6 +210,12 @@ namespace garmenia
             try
             {
                 signerInfo.CheckSignature(true);
+                // The signer's certificate must be in its validity period and chain to a trusted
+                // root; revocation is not checked, as in GetIssuer.
+                X509Chain chain = new X509Chain();
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                if (!chain.Build(cert))
+                    throw new System.Security.Cryptography.CryptographicException("Сертификат не прошёл проверку: " + chain.ChainStatus[0].StatusInformation);
                 for (i1 = 0; i1 < signerInfo.SignedAttributes.Count; i1++)
                 {
                     signTime = signerInfo.SignedAttributes[i1].Values[0] as Pkcs9SigningTime;

@@ -11,8 +11,8 @@ using Xunit;
 namespace SigningTests
 {
     /// <summary>
-    /// Fixed test certificates in certs/, valid until 2046: a self-signed signer (added with its key to Mono's My store by certmgr)
-    /// and a certificate issued by a test CA (the CA in the CurrentUser CA store). Made once with openssl (req -x509 -days 7300,
+    /// Fixed test certificates in certs/, valid until 2046: a self-signed signer (added with its key to Mono's My store by certmgr,
+    /// and trusted as a root) and a certificate issued by a test CA (the CA in the CurrentUser CA store, not trusted as a root). Made once with openssl (req -x509 -days 7300,
     /// x509 -req -CA, pkcs12 -export -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1) from 2048-bit
     /// keys whose numbers are all full length: Mono's store drops a key whose private exponent is a byte shorter
     /// ("Incomplete private key - missing CRT").
@@ -32,9 +32,10 @@ namespace SigningTests
             Issued = new X509Certificate2(Path.Combine(Certs, "user.pfx"), "test");
             Ca = new X509Certificate2(Path.Combine(Certs, "ca.crt"));
             Store(StoreName.CertificateAuthority, s => s.Add(Ca));
+            Store(StoreName.Root, s => s.Add(Self));
         }
 
-        private static void Store(StoreName name, Action<X509Store> act)
+        public static void Store(StoreName name, Action<X509Store> act)
         {
             X509Store store = new X509Store(name, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
@@ -54,6 +55,7 @@ namespace SigningTests
         {
             Store(StoreName.My, s => s.Remove(Self));
             Store(StoreName.CertificateAuthority, s => s.Remove(Ca));
+            Store(StoreName.Root, s => { s.Remove(Self); s.Remove(Ca); });
             Directory.Delete(Dir, true);
         }
     }
@@ -127,6 +129,10 @@ namespace SigningTests
             DateTime dateSign;
             X509Certificate2 cert;
             Connector connector = new Connector();
+            // The issuing CA is not trusted as a root yet, so the certificate fails its check.
+            Assert.False(connector.VerifyStringDetached("Текст", sign, out info, out dateCert, out dateSign));
+            Assert.StartsWith("Ошибка:  Сертификат не прошёл проверку", info);
+            Certificates.Store(StoreName.Root, s => s.Add(_c.Ca));
             Assert.True(connector.VerifyStringDetached("Текст", Convert.ToBase64String(sign), out info, out dateCert, out dateSign, out issuer));
             Assert.Contains("CN=Петров П. П.", info);
             Assert.Equal(_c.Issued.GetExpirationDateString(), dateCert);
@@ -207,7 +213,8 @@ namespace SigningTests
             Assert.True(CcCryptoPro.GetOneConteinerNameWithSelectForm(out keyName, out info));
             Assert.Equal("Иванов-ключ", keyName);
             File.WriteAllBytes(Path.Combine(folder, "Второй ключ с длинным именем"), _c.Issued.RawData);
-            Assert.Equal(new[] { "Второй ключ с длинным именем", "Иванов-ключ" }, CcCryptoPro.GetExistContainerNames(out error));
+            File.WriteAllBytes(Path.Combine(folder, "Петров — третий ключ с самым длинным именем"), _c.Issued.RawData);
+            Assert.Equal(new[] { "Второй ключ с длинным именем", "Иванов-ключ", "Петров — третий ключ с самым длинным именем" }, CcCryptoPro.GetExistContainerNames(out error));
 
             string log = Path.Combine(_c.Dir, "crypto.log");
             Assert.Null(CcCryptoPro.GetCertFromKey("Нет такого", out error));

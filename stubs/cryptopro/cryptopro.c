@@ -136,7 +136,8 @@ BOOL CryptAcquireContext(PROV **phProv, const char *container, const char *provi
 }
 
 /* PP_ENUMCONTAINERS: without a buffer, the size that the longest name needs; else the next name.
-   On success the length is left as the caller's buffer size, so one buffer serves every name. */
+   As in the CSP, on success the length is set to the bytes written, and a buffer length shorter
+   than the next name fails with ERROR_MORE_DATA. */
 BOOL CryptGetProvParam(PROV *p, DWORD param, char *data, DWORD *len, DWORD flags)
 {
     if (!p || !len)
@@ -163,6 +164,7 @@ BOOL CryptGetProvParam(PROV *p, DWORD param, char *data, DWORD *len, DWORD flags
         return fail(ERROR_MORE_DATA);
     }
     memcpy(data, p->names[p->next++], need);
+    *len = need;
     return 1;
 }
 
