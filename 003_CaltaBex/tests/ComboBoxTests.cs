@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Drawing;
@@ -143,8 +144,11 @@ namespace ComboBoxTests
             using (ComboForm f = new ComboForm(new Combo { WorkType = (int)Combo.WorkTypes.TextValue, AddEmtyItems = " ", Divider = " - " }, Regions()))
             {
                 Combo c = f.Combo;
+                List<string> seen = new List<string>();
+                c.TextChanged += (s, e) => seen.Add(c.Text);
                 f.Xdo("type --delay 60 Sa");
                 Assert.Equal("Saint Petersburg - 78", c.Text);
+                Assert.Contains("S", seen);
                 Assert.Equal("78", c.getSelectedID());
                 f.Xdo("type z");
                 Assert.Equal("Saint Petersburg - 78", c.Text);

@@ -161,7 +161,8 @@ namespace CaltaBex
 
         private void MyInit()
         {
-            // The Graphics object is kept for measuring item widths in the current Font.
+            // The Graphics object is kept for measuring item widths in the current Font, and
+            // released in Dispose.
             _graph = CreateGraphics();
 
             SuspendLayout();
@@ -171,6 +172,13 @@ namespace CaltaBex
 
             ResumeLayout();
             myDelegate = InnerResetPosition;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _graph != null)
+                _graph.Dispose();
+            base.Dispose(disposing);
         }
 
         #endregion
@@ -525,7 +533,6 @@ namespace CaltaBex
                     if(_arrID[i] == sId)
                     {
                         SelectLine(i);
-                        OnSelectionChangeCommitted(new EventArgs());
                         return true;
                     }
                 }
@@ -536,7 +543,6 @@ namespace CaltaBex
                     {
                         AddElem(sId, drs[0][_sColName].ToString());
                         SelectLine(Items.Count - 1);
-                        OnSelectionChangeCommitted(new EventArgs());
                         return true;
                     }
                 }
@@ -596,6 +602,8 @@ namespace CaltaBex
         // после выбора элемента
         protected override void OnTextChanged(EventArgs e)
         {
+            // The base method raises TextChanged for the control's subscribers.
+            base.OnTextChanged(e);
             // Items may have been added straight to Items, for example by the designer, without
             // loadList. On the first text change the code and name arrays are rebuilt by splitting
             // each item at Divider. An item without the divider yields only one part and is left
