@@ -29,6 +29,7 @@ public class Mod : BrowserModule {
     public override void DispUndo() { Text += ""undo;""; }
     public override void DispHotKey(KeyEventArgs key) { Text += key.KeyCode + "";""; }
     public override CloseResult DispClose() { return new CloseResult { IsClose = true, Message = ""closed"" }; }
+    public override void ReDraw(float baseFont) { Tag = baseFont; base.ReDraw(baseFont); }
 }";
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "garmenia-" + Guid.NewGuid().ToString("N"));
@@ -68,9 +69,9 @@ public class Mod : BrowserModule {
             return p;
         }
 
-        private void Compile(string name, string source)
+        private void Compile(string name, string source, params string[] references)
         {
-            CompilerParameters cp = new CompilerParameters(new[] { "System.dll", "System.Drawing.dll", "System.Windows.Forms.dll", typeof(BrowserModule).Assembly.Location },
+            CompilerParameters cp = new CompilerParameters(new[] { "System.dll", "System.Drawing.dll", "System.Windows.Forms.dll", typeof(BrowserModule).Assembly.Location }.Concat(references).ToArray(),
                 Path.Combine(_dir, "library", name));
             CompilerResults res = new CSharpCodeProvider().CompileAssemblyFromSource(cp, source);
             Assert.False(res.Errors.HasErrors, string.Join("\n", res.Output.Cast<string>()));
@@ -140,6 +141,9 @@ public class Mod : BrowserModule {
             Compile("Plain.dll", "public class Plain { }");
             Compile("NoCtor.dll", "public class M { public object BaseClass { get { return null; } } }");
             Compile("Throws.dll", "public class M { public object BaseClass { get { return null; } } public M(System.Windows.Forms.Control c, garmenia.ParamLib p) { throw new System.Exception(\"сбой модуля\"); } }");
+            Compile("Dep.dll", "public class DepBase : System.Windows.Forms.UserControl { }");
+            Compile("NoDep.dll", "public class M : DepBase { public object BaseClass { get { return null; } } }", Path.Combine(_dir, "library", "Dep.dll"));
+            File.Delete(Path.Combine(_dir, "library", "Dep.dll"));
             object module = null;
             string err = null;
             Assert.Equal(-1, Load(null, null, ref module, ref err));
@@ -153,6 +157,10 @@ public class Mod : BrowserModule {
             Assert.Equal(-1, Load("Throws.dll", null, ref module, ref err));
             Assert.StartsWith("Вызываемый конструктор создает исключение в библиотеке Throws.dll", err);
             Assert.Contains("сбой модуля", err);
+            Panel container = new Panel();
+            Assert.Equal(-1, Load("NoDep.dll", container, ref module, ref err));
+            Assert.StartsWith("Ошибка при чтении типов из библиотеки NoDep.dll", err);
+            Assert.Equal(Cursors.Default, container.Cursor);
         }
 
         [Fact]
@@ -184,6 +192,10 @@ public class Mod : BrowserModule {
             {
                 BaseFont.Size = 14f;
                 Assert.Equal(14f, bm.Controls[0].Font.Size);
+                // A disposed module no longer follows the base font.
+                bm.Dispose();
+                BaseFont.Size = 12f;
+                Assert.Equal(14f, bm.Tag);
             }
             finally
             {
@@ -269,6 +281,7 @@ public class Mod : BrowserModule {
             Assert.Null(GlobC.ReadLocalSettings(module, "Height"));
             GlobC.ClearLocalSettings(module);
             Assert.False(File.Exists(file));
+            Assert.Null(GlobC.ReadLocalSettings(module, "Width"));
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace garmenia
             //обращение к  ReDraw при изменении базового шрифта
             ReDraw(BaseFont.Size);
             // Subscribes to a static event, so the static event holds a reference to this module
-            // until it is unsubscribed.
+            // until Dispose unsubscribes it.
             BaseFont.OnChangeSize += CrModChangeSize;
 
             Parent = container;
@@ -105,6 +105,12 @@ namespace garmenia
                 if (!Equals(cntr.Font.Size, baseFont))
                     cntr.Font = new Font(cntr.Font.FontFamily, cntr.Font.Size + x);
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            BaseFont.OnChangeSize -= CrModChangeSize;
+            base.Dispose(disposing);
         }
 
         /// <summary>

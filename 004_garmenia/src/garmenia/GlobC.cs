@@ -232,6 +232,9 @@ namespace garmenia
             }
 
             var sFileName = Path.Combine(sDir, sModuleName + ".cfg");
+            // A module whose settings were never written has no file yet.
+            if (!File.Exists(sFileName))
+                return null;
 
             var sr = new StreamReader(sFileName, Encoding.GetEncoding(1251));
             try

@@ -166,17 +166,26 @@ namespace garmenia
 
             Type type = null;
             // Takes the first type that exposes a public property named "BaseClass" as the module
-            // entry class.
-            foreach (Type klasB in assem.GetTypes())
+            // entry class. A type that refers to a library that can't be loaded fails here.
+            try
             {
-                foreach (System.Reflection.PropertyInfo p in klasB.GetProperties())
+                foreach (Type klasB in assem.GetTypes())
                 {
-                    if (p.Name != "BaseClass") continue;
-                    type = klasB;
-                    break;
-                }
+                    foreach (System.Reflection.PropertyInfo p in klasB.GetProperties())
+                    {
+                        if (p.Name != "BaseClass") continue;
+                        type = klasB;
+                        break;
+                    }
 
-                if (type != null) break;
+                    if (type != null) break;
+                }
+            }
+            catch (Exception x4)
+            {
+                err = "Ошибка при чтении типов из библиотеки " + libraryFileName + "\r\n:" + x4.Message;
+                if (cntlContainer != null) ((Control)cntlContainer).Cursor = Cursors.Default;
+                return -1;
             }
 
             if (type == null)

@@ -134,9 +134,8 @@ namespace garmenia {
                 // receives the exact file length.
                 var bi = new byte[BlockSize];
                 using (var fs = File.OpenRead(fiSend.FullName)) {
-                    // i * BlockSize is computed as an int, so it overflows for offsets past
-                    // int.MaxValue, about 2 GB.
-                    fs.Seek(i * BlockSize, SeekOrigin.Begin);
+                    // The offset is computed as a long, so it does not overflow past int.MaxValue.
+                    fs.Seek((long)i * BlockSize, SeekOrigin.Begin);
                     var read = fs.Read(bi, 0, BlockSize);
                     if (read < BlockSize) Array.Resize(ref bi, read); //обрезать
 
