@@ -43,9 +43,9 @@ namespace garmenia
         {
             sign = null;
             string error;
-            byte[] ss = Sign.AddSignatureKeyDetached(Encoding.Unicode.GetBytes(text), keyName, out error);
-            if (ss == null) return error;
-            sign = Convert.ToBase64String(ss);
+            byte[] signature = Sign.AddSignatureKeyDetached(Encoding.Unicode.GetBytes(text), keyName, out error);
+            if (signature == null) return error;
+            sign = Convert.ToBase64String(signature);
             return null;
         }
 
@@ -54,9 +54,9 @@ namespace garmenia
             sign = null;
             if (_cert == null) return "Не найден сертификат пользователя";
             string error;
-            byte[] ss = Sign.AddSignatureDetached(Encoding.Unicode.GetBytes(text), _cert, out error);
-            if (ss == null) return error;
-            sign = Convert.ToBase64String(ss);
+            byte[] signature = Sign.AddSignatureDetached(Encoding.Unicode.GetBytes(text), _cert, out error);
+            if (signature == null) return error;
+            sign = Convert.ToBase64String(signature);
             return null;
         }
         public string SingString(string text, out byte[] sign)
@@ -64,9 +64,9 @@ namespace garmenia
             sign = null;
             if (_cert == null) return "Не найден сертификат пользователя";
             string error;
-            byte[] ss = Sign.AddSignatureDetached(Encoding.Unicode.GetBytes(text), _cert, out error);
-            if (ss == null) return error;
-            sign = ss;
+            byte[] signature = Sign.AddSignatureDetached(Encoding.Unicode.GetBytes(text), _cert, out error);
+            if (signature == null) return error;
+            sign = signature;
             return null;
         }
 
@@ -242,8 +242,8 @@ namespace garmenia
             error = null;
             WriteToLog("start cont:");
             System.Collections.ArrayList result = new System.Collections.ArrayList();
-            uint providerNameLength = 0;
-            const string providerName = null;
+            uint containerNameLength = 0;
+            const string containerName = null;
 
             uint dwFlags = CRYPT_VERIFYCONTEXT | CSPKEYTYPE;
 
@@ -251,7 +251,7 @@ namespace garmenia
             uint dwParam = CRYPT_FIRST;
             WriteToLog("start function : CryptAcquireContext");
             if (
-                !CryptoImport.CryptAcquireContext(ref hProv, providerName, Provider, ProviderType, dwFlags)
+                !CryptoImport.CryptAcquireContext(ref hProv, containerName, Provider, ProviderType, dwFlags)
                 )
             {
 
@@ -263,23 +263,23 @@ namespace garmenia
 
             System.Text.StringBuilder sbContainerName = null;
             WriteToLog("start function : CryptGetProvParam");
-            CryptoImport.CryptGetProvParam(hProv, PP_ENUMCONTAINERS, sbContainerName, ref providerNameLength, dwParam);
+            CryptoImport.CryptGetProvParam(hProv, PP_ENUMCONTAINERS, sbContainerName, ref containerNameLength, dwParam);
             WriteToLog("end function : CryptGetProvParam");
 
-            int capacity = 2 * (int)providerNameLength;
+            int capacity = 2 * (int)containerNameLength;
             sbContainerName = new System.Text.StringBuilder(capacity);
 
             dwParam = CRYPT_FIRST;
 
             WriteToLog("start cycle : CryptGetProvParam 2");
-            while (CryptoImport.CryptGetProvParam(hProv, PP_ENUMCONTAINERS, sbContainerName, ref providerNameLength, dwParam))
+            while (CryptoImport.CryptGetProvParam(hProv, PP_ENUMCONTAINERS, sbContainerName, ref containerNameLength, dwParam))
             {
                 dwParam = 0;
                 result.Add(sbContainerName.ToString());
                 WriteToLog("add container names: " + sbContainerName.ToString());
                 // Each call leaves the length of the name it returned, so the buffer's size is given
                 // again for a longer name that follows.
-                providerNameLength = (uint)capacity;
+                containerNameLength = (uint)capacity;
             }
             WriteToLog("end cycle : CryptGetProvParam 2");
             if (hProv != IntPtr.Zero)
@@ -315,22 +315,22 @@ namespace garmenia
                 return true;
             }
 
-            System.Collections.Generic.List<string> dsp = new System.Collections.Generic.List<string>();
-            System.Collections.Generic.List<string> dspKeys = new System.Collections.Generic.List<string>();
-            foreach (string t in keyNames)
+            System.Collections.Generic.List<string> owners = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> ownerKeys = new System.Collections.Generic.List<string>();
+            foreach (string nmKey in keyNames)
             {
-                var cert = GetCertFromKey(t, out info);
+                var cert = GetCertFromKey(nmKey, out info);
                 if (cert == null) continue;
-                var ss = GetParamFromCert(cert.Subject, "CN");
-                dsp.Add(ss);
-                dspKeys.Add(t);
+                var owner = GetParamFromCert(cert.Subject, "CN");
+                owners.Add(owner);
+                ownerKeys.Add(nmKey);
             }
             using (FrmSelectCert frm = new FrmSelectCert())
             {
-                frm.Initial(dsp);
+                frm.Initial(owners);
                 if (frm.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    keyName = dspKeys[frm.IndexCert];
+                    keyName = ownerKeys[frm.IndexCert];
                     return true;
                 }
                 info = "Не выбран сертификат";
@@ -345,14 +345,14 @@ namespace garmenia
                 error = "Не указано имя ключевого контейнера";
                 return null;
             }
-            IntPtr verifyContext = IntPtr.Zero;
-            IntPtr cryptProvHandle = IntPtr.Zero;
+            IntPtr hProv = IntPtr.Zero;
+            IntPtr hKey = IntPtr.Zero;
             IntPtr certContext;
             uint certDataLen = 0;
             // The certificate is linked to the key spec under which the key was found.
             CryptoImport.KeySpecifier keySpec = CryptoImport.KeySpecifier.AT_SIGNATURE;
             WriteToLog("start function: CryptAcquireContext");
-            if (!CryptoImport.CryptAcquireContext(ref verifyContext, nmKey, Provider, ProviderType, 0))
+            if (!CryptoImport.CryptAcquireContext(ref hProv, nmKey, Provider, ProviderType, 0))
             {
 
                 error = ShowWin32(Marshal.GetLastWin32Error());
@@ -361,20 +361,20 @@ namespace garmenia
             WriteToLog("end function: CryptAcquireContext");
 
             WriteToLog("start function: CryptGetUserKey");
-            if (!CryptoImport.CryptGetUserKey(verifyContext, CryptoImport.KeySpecifier.AT_SIGNATURE, ref cryptProvHandle))
+            if (!CryptoImport.CryptGetUserKey(hProv, CryptoImport.KeySpecifier.AT_SIGNATURE, ref hKey))
             {
 
-                if (cryptProvHandle != IntPtr.Zero)
-                    CryptoImport.CryptDestroyKey(cryptProvHandle);
+                if (hKey != IntPtr.Zero)
+                    CryptoImport.CryptDestroyKey(hKey);
                 WriteToLog("start function: CryptGetUserKey");
-                if (!CryptoImport.CryptGetUserKey(verifyContext, CryptoImport.KeySpecifier.AT_KEYEXCHANGE, ref cryptProvHandle))
+                if (!CryptoImport.CryptGetUserKey(hProv, CryptoImport.KeySpecifier.AT_KEYEXCHANGE, ref hKey))
                 {
                     error = ShowWin32(Marshal.GetLastWin32Error());
-                    if (cryptProvHandle != IntPtr.Zero)
-                        CryptoImport.CryptDestroyKey(cryptProvHandle);
+                    if (hKey != IntPtr.Zero)
+                        CryptoImport.CryptDestroyKey(hKey);
 
-                    if (verifyContext != IntPtr.Zero)
-                        CryptoImport.CryptReleaseContext(verifyContext, 0);
+                    if (hProv != IntPtr.Zero)
+                        CryptoImport.CryptReleaseContext(hProv, 0);
                     return null;
                 }
                 keySpec = CryptoImport.KeySpecifier.AT_KEYEXCHANGE;
@@ -383,15 +383,15 @@ namespace garmenia
             WriteToLog("end function: CryptGetUserKey");
 
             WriteToLog("start function: CryptGetKeyParam");
-            if (!CryptoImport.CryptGetKeyParam(cryptProvHandle, CryptoImport.KeyParameter.KP_CERTIFICATE, null, ref certDataLen, 0))
+            if (!CryptoImport.CryptGetKeyParam(hKey, CryptoImport.KeyParameter.KP_CERTIFICATE, null, ref certDataLen, 0))
             {
 
                 error = ShowWin32(Marshal.GetLastWin32Error());
-                if (cryptProvHandle != IntPtr.Zero)
-                    CryptoImport.CryptDestroyKey(cryptProvHandle);
+                if (hKey != IntPtr.Zero)
+                    CryptoImport.CryptDestroyKey(hKey);
 
-                if (verifyContext != IntPtr.Zero)
-                    CryptoImport.CryptReleaseContext(verifyContext, 0);
+                if (hProv != IntPtr.Zero)
+                    CryptoImport.CryptReleaseContext(hProv, 0);
                 return null;
             }
             WriteToLog("end function: CryptGetKeyParam");
@@ -399,14 +399,14 @@ namespace garmenia
             byte[] cert = new byte[certDataLen];
             WriteToLog("start function: CryptGetKeyParam 2");
 
-            if (!CryptoImport.CryptGetKeyParam(cryptProvHandle, CryptoImport.KeyParameter.KP_CERTIFICATE, cert, ref certDataLen, 0))
+            if (!CryptoImport.CryptGetKeyParam(hKey, CryptoImport.KeyParameter.KP_CERTIFICATE, cert, ref certDataLen, 0))
             {
                 error = ShowWin32(Marshal.GetLastWin32Error());
-                if (cryptProvHandle != IntPtr.Zero)
-                    CryptoImport.CryptDestroyKey(cryptProvHandle);
+                if (hKey != IntPtr.Zero)
+                    CryptoImport.CryptDestroyKey(hKey);
 
-                if (verifyContext != IntPtr.Zero)
-                    CryptoImport.CryptReleaseContext(verifyContext, 0);
+                if (hProv != IntPtr.Zero)
+                    CryptoImport.CryptReleaseContext(hProv, 0);
                 return null;
             }
             WriteToLog("end function: CryptGetKeyParam 2");
@@ -417,11 +417,11 @@ namespace garmenia
             if (certContext == IntPtr.Zero)
             {
                 error = ShowWin32(Marshal.GetLastWin32Error());
-                if (cryptProvHandle != IntPtr.Zero)
-                    CryptoImport.CryptDestroyKey(cryptProvHandle);
+                if (hKey != IntPtr.Zero)
+                    CryptoImport.CryptDestroyKey(hKey);
 
-                if (verifyContext != IntPtr.Zero)
-                    CryptoImport.CryptReleaseContext(verifyContext, 0);
+                if (hProv != IntPtr.Zero)
+                    CryptoImport.CryptReleaseContext(hProv, 0);
                 return null;
             }
             WriteToLog("end function: CertCreateCertificateContext");
@@ -437,41 +437,41 @@ namespace garmenia
                 dwKeySpec = keySpec
             };
             WriteToLog("start function: AllocHGlobal");
-            IntPtr ptrStr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptoImport.CRYPT_KEY_PROV_INFO)));
-            Marshal.StructureToPtr(pKi, ptrStr, false);
+            IntPtr ptrKeyProvInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptoImport.CRYPT_KEY_PROV_INFO)));
+            Marshal.StructureToPtr(pKi, ptrKeyProvInfo, false);
             WriteToLog("end function: AllocHGlobal");
             const Int32 CERT_KEY_PROV_INFO_PROP_ID = 2;
             WriteToLog("start function: CertSetCertificateContextProperty");
-            if (!CryptoImport.CertSetCertificateContextProperty(certContext, CERT_KEY_PROV_INFO_PROP_ID, 0, ptrStr))
+            if (!CryptoImport.CertSetCertificateContextProperty(certContext, CERT_KEY_PROV_INFO_PROP_ID, 0, ptrKeyProvInfo))
             {
                 error = ShowWin32(Marshal.GetLastWin32Error());
-                Marshal.DestroyStructure(ptrStr, typeof(CryptoImport.CRYPT_KEY_PROV_INFO));
-                Marshal.FreeHGlobal(ptrStr);
+                Marshal.DestroyStructure(ptrKeyProvInfo, typeof(CryptoImport.CRYPT_KEY_PROV_INFO));
+                Marshal.FreeHGlobal(ptrKeyProvInfo);
                 if (certContext != IntPtr.Zero)
                     CryptoImport.CertFreeCertificateContext(certContext);
 
-                if (cryptProvHandle != IntPtr.Zero)
-                    CryptoImport.CryptDestroyKey(cryptProvHandle);
+                if (hKey != IntPtr.Zero)
+                    CryptoImport.CryptDestroyKey(hKey);
 
-                if (verifyContext != IntPtr.Zero)
-                    CryptoImport.CryptReleaseContext(verifyContext, 0);
+                if (hProv != IntPtr.Zero)
+                    CryptoImport.CryptReleaseContext(hProv, 0);
                 return null;
             }
             WriteToLog("end function: CertSetCertificateContextProperty");
             // The property keeps its own copy of the structure and its strings.
-            Marshal.DestroyStructure(ptrStr, typeof(CryptoImport.CRYPT_KEY_PROV_INFO));
-            Marshal.FreeHGlobal(ptrStr);
+            Marshal.DestroyStructure(ptrKeyProvInfo, typeof(CryptoImport.CRYPT_KEY_PROV_INFO));
+            Marshal.FreeHGlobal(ptrKeyProvInfo);
             X509Certificate2 x509 = new X509Certificate2(certContext);
             //Удаление
             WriteToLog("free context");
             if (certContext != IntPtr.Zero)
                 CryptoImport.CertFreeCertificateContext(certContext);
 
-            if (cryptProvHandle != IntPtr.Zero)
-                CryptoImport.CryptDestroyKey(cryptProvHandle);
+            if (hKey != IntPtr.Zero)
+                CryptoImport.CryptDestroyKey(hKey);
 
-            if (verifyContext != IntPtr.Zero)
-                CryptoImport.CryptReleaseContext(verifyContext, 0);
+            if (hProv != IntPtr.Zero)
+                CryptoImport.CryptReleaseContext(hProv, 0);
             error = null;
             WriteToLog("end ");
             return x509;
@@ -482,9 +482,9 @@ namespace garmenia
             if (string.IsNullOrEmpty(LogFile)) return;
             try
             {
-                var tdt = Dt;
+                var previous = Dt;
                 Dt = DateTime.Now;
-                File.AppendAllText(LogFile, DateTime.Now + ": [" + (Dt - tdt) + "]:" + text + "\r\n");
+                File.AppendAllText(LogFile, DateTime.Now + ": [" + (Dt - previous) + "]:" + text + "\r\n");
             }
             catch
             {
@@ -506,9 +506,9 @@ namespace garmenia
 
             if (keyNames == null) return null;
             WriteToLog("BEGIN Key list:");
-            foreach (var tt in keyNames)
+            foreach (var nmKey in keyNames)
             {
-                WriteToLog("'" + tt + "';");
+                WriteToLog("'" + nmKey + "';");
             }
             WriteToLog("END key list\r\n");
 
@@ -519,15 +519,15 @@ namespace garmenia
             foreach (var nmKey in keyNames)
             {
                 string err;
-                X509Certificate2 cert1 = GetCertFromKey(nmKey, out err);
-                if (cert1 == null) continue;
-                if (cert1.SubjectName.Name == null) continue;
-                string nnss = cert1.SubjectName.Name.ToUpper();
-                nnss = nnss.Replace("  ", " ");
-                WriteToLog("founded name = '" + nnss + "'");
+                X509Certificate2 cert = GetCertFromKey(nmKey, out err);
+                if (cert == null) continue;
+                if (cert.SubjectName.Name == null) continue;
+                string subjectName = cert.SubjectName.Name.ToUpper();
+                subjectName = subjectName.Replace("  ", " ");
+                WriteToLog("founded name = '" + subjectName + "'");
 
-                if (!nnss.Contains(nmSigner)) continue;
-                signerCert = cert1;
+                if (!subjectName.Contains(nmSigner)) continue;
+                signerCert = cert;
                 WriteToLog(" Finished. ");
                 return nmKey;
             }
@@ -596,9 +596,9 @@ namespace garmenia
                 if (res.Contains(fio.ToUpper()))
                     return null;
             }
-            var fr = GetParamFromCert(cert.Subject, "G");//отчество
-            var ss = GetParamFromCert(cert.Subject, "SN");//фамилия
-            res = ss + " " + fr;
+            var givenName = GetParamFromCert(cert.Subject, "G");//отчество
+            var surname = GetParamFromCert(cert.Subject, "SN");//фамилия
+            res = surname + " " + givenName;
             if (!string.IsNullOrEmpty(res))
             {
                 res = res.ToUpper().Replace("  ", " ");
@@ -611,11 +611,11 @@ namespace garmenia
 
         public static string GetParamFromCert(string parametrs, string nmParm)
         {
-            var rpp = parametrs.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = parametrs.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
             nmParm += "=";
             try
             {
-                foreach (var element in rpp)
+                foreach (var element in parts)
                 {
                     if (string.IsNullOrEmpty(element)) continue;
                     if (element.IndexOf(nmParm, StringComparison.OrdinalIgnoreCase) != 0) continue;
@@ -689,15 +689,13 @@ namespace garmenia
 
             PasswordDeriveBytes passwordBytes =
             new PasswordDeriveBytes(pswd, null) { HashName = "SHA512" };
-            int i = 64;
-            _alg.KeySize = i;
-            i >>= 3;
-            _alg.Key = passwordBytes.GetBytes(i);
+            _alg.KeySize = 64;
+            _alg.Key = passwordBytes.GetBytes(8);
             _alg.Mode = CipherMode.CBC;
             _alg.IV = new Byte[(_alg.BlockSize >> 3)];
 
-            ICryptoTransform Decryptor = _alg.CreateDecryptor();
-            byte[] outputBuffer = Decryptor.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
+            ICryptoTransform decryptor = _alg.CreateDecryptor();
+            byte[] outputBuffer = decryptor.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
 
             sDest = Encoding.GetEncoding(1251).GetString(outputBuffer);
             _alg.Clear();

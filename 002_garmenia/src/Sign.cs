@@ -6,7 +6,7 @@ namespace garmenia
 {
     public static class Sign
     {
-        private static byte[] AddSignatureDetached(byte[] msg, X509Certificate2 signerCert, bool flgDetached, bool flgX509IncludeOption, out string error)
+        private static byte[] AddSignature(byte[] msg, X509Certificate2 signerCert, bool flgDetached, bool flgX509IncludeOption, out string error)
         {
             error = "Пустое сообщение не подписывается";
             if (msg == null)
@@ -51,7 +51,7 @@ namespace garmenia
         /// <returns></returns>
         public static byte[] AddSignatureDetached(byte[] msg, X509Certificate2 signerCert, out string error)
         {
-            return AddSignatureDetached(msg, signerCert, true, true, out error);
+            return AddSignature(msg, signerCert, true, true, out error);
         }
         /// <summary>
         /// Выполняет подпись в прикрепленном виде
@@ -62,7 +62,7 @@ namespace garmenia
         /// <returns></returns>
         public static byte[] AddSignatureAttached(byte[] msg, X509Certificate2 signerCert, out string error)
         {
-            return AddSignatureDetached(msg, signerCert, false, true, out error);
+            return AddSignature(msg, signerCert, false, true, out error);
         }
         /// <summary>
         /// Выполняет открепленную подпись
@@ -97,7 +97,7 @@ namespace garmenia
                 return null;
             }
             CcCryptoPro.WriteToLog("Нашли ключи\r\n");
-            return AddSignatureDetached(msg, signCert, true, true, out error);
+            return AddSignature(msg, signCert, true, true, out error);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace garmenia
                 return null;
             }
             CcCryptoPro.WriteToLog("Нашли ключи\r\n");
-            return AddSignatureDetached(msg, signCert, false, false, out error);
+            return AddSignature(msg, signCert, false, false, out error);
         }
 
         public static byte[] AddSignatureKeyAll(byte[] msg, string nmSigner, out string error)
@@ -130,7 +130,7 @@ namespace garmenia
                 return null;
             }
             CcCryptoPro.WriteToLog("Нашли ключи\r\n");
-            return AddSignatureDetached(msg, signCert, false, false, out error);
+            return AddSignature(msg, signCert, false, false, out error);
         }
 
 
@@ -190,12 +190,12 @@ namespace garmenia
                 return false;
             }
 
-            string dg;
+            string subjectName;
             SignerInfo signerInfo = signedCms.SignerInfos[0];
 
             if (signerInfo.Certificate != null)
             {
-                dg = signerInfo.Certificate.SubjectName.Name;
+                subjectName = signerInfo.Certificate.SubjectName.Name;
                 cert = signerInfo.Certificate;
             }
             else
@@ -204,7 +204,7 @@ namespace garmenia
                 return false;
             }
 
-            int i1;
+            int i;
             Pkcs9SigningTime signTime;
 
             try
@@ -216,9 +216,9 @@ namespace garmenia
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 if (!chain.Build(cert))
                     throw new System.Security.Cryptography.CryptographicException("Сертификат не прошёл проверку: " + chain.ChainStatus[0].StatusInformation);
-                for (i1 = 0; i1 < signerInfo.SignedAttributes.Count; i1++)
+                for (i = 0; i < signerInfo.SignedAttributes.Count; i++)
                 {
-                    signTime = signerInfo.SignedAttributes[i1].Values[0] as Pkcs9SigningTime;
+                    signTime = signerInfo.SignedAttributes[i].Values[0] as Pkcs9SigningTime;
                     if (signTime != null)
                     {
                         dateSign = signTime.SigningTime;
@@ -231,7 +231,7 @@ namespace garmenia
                 resultText = "Ошибка:  " + e.Message;
                 return false;
             }
-            resultText = dg;
+            resultText = subjectName;
             return true;
         }
 
@@ -245,11 +245,11 @@ namespace garmenia
             X509Chain chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             chain.Build(currCert);
-            X509Certificate2 SinglIssuerSerificate = null;
+            X509Certificate2 issuerCertificate = null;
             if (chain.ChainElements.Count > 1)
-                SinglIssuerSerificate = chain.ChainElements[1].Certificate;
+                issuerCertificate = chain.ChainElements[1].Certificate;
             chain.Reset();
-            return SinglIssuerSerificate;
+            return issuerCertificate;
         }
 
 
