@@ -14,7 +14,7 @@ namespace garmenia
         {
             // Message and buffer size limits must match, because a buffered BasicHttpBinding
             // rejects a MaxBufferSize that differs from MaxReceivedMessageSize.
-            BasicHttpBinding _binding = new BasicHttpBinding
+            BasicHttpBinding binding = new BasicHttpBinding
             {
                 MaxReceivedMessageSize = 404003200,
                 MaxBufferPoolSize = 524288,
@@ -45,7 +45,7 @@ namespace garmenia
             // The whole Security object is replaced, so Transport mode needs a client certificate
             // on both the transport and message settings.
             if (isHttps)
-                _binding.Security = new BasicHttpSecurity()
+                binding.Security = new BasicHttpSecurity()
                 {
                     Mode = BasicHttpSecurityMode.Transport,
                     Transport = new HttpTransportSecurity()
@@ -60,7 +60,7 @@ namespace garmenia
                     }
                 };
 
-            return _binding;
+            return binding;
         }
 
         /// <summary>
@@ -69,11 +69,11 @@ namespace garmenia
         /// </summary>
         public EndpointAddress GetEndpointForAnyServers(string uriFull, string info)
         {
-            EndpointAddress _endpoint = new EndpointAddress(uriFull + "/basic");
-            EndpointAddressBuilder _endpointBuilder = new EndpointAddressBuilder(_endpoint);
-            _endpointBuilder.Headers.Add(AddressHeader.CreateAddressHeader("ClientOrgId", string.Empty, info));
+            EndpointAddress endpoint = new EndpointAddress(uriFull + "/basic");
+            EndpointAddressBuilder endpointBuilder = new EndpointAddressBuilder(endpoint);
+            endpointBuilder.Headers.Add(AddressHeader.CreateAddressHeader("ClientOrgId", string.Empty, info));
 
-            return _endpointBuilder.ToEndpointAddress();
+            return endpointBuilder.ToEndpointAddress();
         }
 
         /// <summary>

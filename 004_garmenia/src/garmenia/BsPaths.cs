@@ -54,30 +54,30 @@ namespace garmenia {
             var intErr = 0;
             var strPath = "";
             try {
-                RegistryKey LM = Registry.LocalMachine;
-                RegistryKey K1 = LM.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\" + aKey);
-                // A missing key makes K1 null. The resulting exception moves the lookup on to the
+                RegistryKey root = Registry.LocalMachine;
+                RegistryKey subKey = root.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\" + aKey);
+                // A missing key makes subKey null. The resulting exception moves the lookup on to the
                 // next source.
-                var s = K1.GetValue("Path").ToString();
+                var s = subKey.GetValue("Path").ToString();
                 if (s.Length > 0)
                     strPath = s + ((s[s.Length - 1] == '\\') ? "" : "\\") + aKey;
-                K1.Close();
+                subKey.Close();
             } catch {
                 intErr = -1;
             }
             if (intErr >= 0) return strPath;
             intErr = 0;
             try {
-                RegistryKey LM = Registry.LocalMachine;
-                RegistryKey K1 = LM.OpenSubKey("Software\\Classes\\Applications\\" + aKey + "\\shell\\edit\\command");
-                var v = K1.GetValue("", "").ToString();
+                RegistryKey root = Registry.LocalMachine;
+                RegistryKey subKey = root.OpenSubKey("Software\\Classes\\Applications\\" + aKey + "\\shell\\edit\\command");
+                var v = subKey.GetValue("", "").ToString();
                 if (v.Length > 0) {
                     var idx = v.IndexOf('/');
                     // Keeps the command text up to the first '/', less the one character just
                     // before it.
                     strPath = (idx > 0) ? v.Substring(0, idx - 1) : v;
                 }
-                K1.Close();
+                subKey.Close();
             }
             catch
             {
@@ -87,14 +87,14 @@ namespace garmenia {
 
             try
             {
-               RegistryKey LM = Registry.ClassesRoot;
-                RegistryKey K1 = LM.OpenSubKey("Applications\\" + aKey + "\\shell\\edit\\command");
-                var v = K1.GetValue("", "").ToString();
+               RegistryKey root = Registry.ClassesRoot;
+                RegistryKey subKey = root.OpenSubKey("Applications\\" + aKey + "\\shell\\edit\\command");
+                var v = subKey.GetValue("", "").ToString();
                 if (v.Length > 0) {
                     var idx = v.IndexOf('/');
                     strPath = (idx > 0) ? v.Substring(0, idx - 1) : v;
                 }
-                K1.Close();
+                subKey.Close();
             }
             catch
             {

@@ -34,9 +34,9 @@ namespace garmenia
                 // turned into null, so callers only ever see usable data or null.
                 ds = rc.Invoke(nmProcedure, nmParam, valParam, typeParam, nmCur);
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                MessageBox.Show(sTitleErr + " (exception):\r\n" + e1.Message + "\r\n" + e1.StackTrace);
+                MessageBox.Show(sTitleErr + " (exception):\r\n" + ex.Message + "\r\n" + ex.StackTrace);
                 if (ds != null)
                     ds.Dispose();
                 return null;
@@ -79,7 +79,7 @@ namespace garmenia
             {
                 ds = rc.Invoke(nmProcedure, nmParam, valParam, typeParam, nmCur);
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 ds = new DataSet();
                 ds.Tables.Add("MESSAGE");
@@ -88,10 +88,10 @@ namespace garmenia
                 ds.Tables["MESSAGE"].Columns.Add("CODE", typeof(string));
                 ds.Tables["MESSAGE"].Columns.Add("FULL", typeof(string));
                 var r = ds.Tables["MESSAGE"].NewRow();
-                r["INFO"] = e1.Message;
+                r["INFO"] = ex.Message;
                 r["TYPE"] = "Error";
                 r["CODE"] = "-1";
-                r["FULL"] = e1.StackTrace;
+                r["FULL"] = ex.StackTrace;
                 ds.Tables["MESSAGE"].Rows.Add(r);
             }
             return ds;

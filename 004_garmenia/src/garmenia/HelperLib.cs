@@ -150,9 +150,9 @@ namespace garmenia
             {
                 assem = System.Reflection.Assembly.LoadFile(System.IO.Path.Combine(_param.BsPaths.BsDll, libraryFileName));
             }
-            catch (Exception x2)
+            catch (Exception ex)
             {
-                err = "Ошибка при поиске библиотеки " + libraryFileName + "\r\n:" + x2.Message;
+                err = "Ошибка при поиске библиотеки " + libraryFileName + "\r\n:" + ex.Message;
                 if (cntlContainer != null) ((Control)cntlContainer).Cursor = Cursors.Default;
                 return -1;
             }
@@ -169,21 +169,21 @@ namespace garmenia
             // entry class. A type that refers to a library that can't be loaded fails here.
             try
             {
-                foreach (Type klasB in assem.GetTypes())
+                foreach (Type libType in assem.GetTypes())
                 {
-                    foreach (System.Reflection.PropertyInfo p in klasB.GetProperties())
+                    foreach (System.Reflection.PropertyInfo p in libType.GetProperties())
                     {
                         if (p.Name != "BaseClass") continue;
-                        type = klasB;
+                        type = libType;
                         break;
                     }
 
                     if (type != null) break;
                 }
             }
-            catch (Exception x4)
+            catch (Exception ex)
             {
-                err = "Ошибка при чтении типов из библиотеки " + libraryFileName + "\r\n:" + x4.Message;
+                err = "Ошибка при чтении типов из библиотеки " + libraryFileName + "\r\n:" + ex.Message;
                 if (cntlContainer != null) ((Control)cntlContainer).Cursor = Cursors.Default;
                 return -1;
             }
@@ -205,9 +205,9 @@ namespace garmenia
                     p = _param.Create(libraryFileName);
                     par[0] = cntlContainer; par[1] = p;
                 }
-                catch (Exception x3)
+                catch (Exception ex)
                 {
-                    err = "Ошибка при получении параметров для передачи в библиотеку " + libraryFileName + ":\r\n" + x3.Message;
+                    err = "Ошибка при получении параметров для передачи в библиотеку " + libraryFileName + ":\r\n" + ex.Message;
                     if (cntlContainer != null) ((Control)cntlContainer).Cursor = Cursors.Default;
                     return -1;
                 }
@@ -216,21 +216,21 @@ namespace garmenia
                 {
                     frmLibrary = Activator.CreateInstance(type, par);
                 }
-                catch (MissingMethodException xxmm1)
+                catch (MissingMethodException ex)
                 {
                     // par[1] is already set here, because reaching this point requires Create to
                     // have succeeded.
-                    err = "Соответствующий открытый конструктор не найден в библиотеке " + libraryFileName + ":\r\n " + ((ParamLib)par[1]).Error + "\r\n" + xxmm1.Message + "\r\n------------" + xxmm1.StackTrace;
+                    err = "Соответствующий открытый конструктор не найден в библиотеке " + libraryFileName + ":\r\n " + ((ParamLib)par[1]).Error + "\r\n" + ex.Message + "\r\n------------" + ex.StackTrace;
                     return -1;
                 }
-                catch (System.Reflection.TargetInvocationException xxmm1)
+                catch (System.Reflection.TargetInvocationException ex)
                 {
-                    err = "Вызываемый конструктор создает исключение в библиотеке " + libraryFileName + ":\r\n " + ((ParamLib)par[1]).Error + "\r\n" + xxmm1.Message + "\r\n" + (xxmm1.InnerException == null ? null : xxmm1.InnerException.Message) + "\r\n--------\r\n" + xxmm1.StackTrace;
+                    err = "Вызываемый конструктор создает исключение в библиотеке " + libraryFileName + ":\r\n " + ((ParamLib)par[1]).Error + "\r\n" + ex.Message + "\r\n" + (ex.InnerException == null ? null : ex.InnerException.Message) + "\r\n--------\r\n" + ex.StackTrace;
                     return -1;
                 }
-                catch (Exception x2)
+                catch (Exception ex)
                 {
-                    err = "Ошибка при загрузке класса из библиотеки " + libraryFileName + ":\r\n " + ((ParamLib)par[1]).Error + "\r\n" + x2.Message + "\r\n" + (x2.InnerException == null ? null : x2.InnerException.Message) + "\r\n--------\r\n" + x2.StackTrace;
+                    err = "Ошибка при загрузке класса из библиотеки " + libraryFileName + ":\r\n " + ((ParamLib)par[1]).Error + "\r\n" + ex.Message + "\r\n" + (ex.InnerException == null ? null : ex.InnerException.Message) + "\r\n--------\r\n" + ex.StackTrace;
                     return -1;
                 }
                 finally
