@@ -188,10 +188,9 @@ namespace VELMEVIK
             SaveFileDialog dlg = new SaveFileDialog
                                      {AddExtension = true, DefaultExt = "rtf", Filter = "rtf|*.rtf"};
 
-            SaveFileDialog d = dlg;
-            if (d.ShowDialog() == DialogResult.OK)
+            if (dlg.ShowDialog() == DialogResult.OK)
             {
-                string fileName = d.FileName;
+                string fileName = dlg.FileName;
                 return StartFile(fileName, patternFile, xml, ref sErr);
             }
             else
@@ -330,12 +329,12 @@ namespace VELMEVIK
                         for (int j1 = 0; j1 < textNodeList.Count; j1++)
                         {
                             XmlNode xn = textNodeList[j1];
-                            sEndScan = CreateRtfMemory(sSubPattern, xmlClone, ref rowNum, ref sErr);
-                            if (sEndScan == null)
+                            string sRecord = CreateRtfMemory(sSubPattern, xmlClone, ref rowNum, ref sErr);
+                            if (sRecord == null)
                                 return null;
                             // sReplace stays null when there are no records, and Replace with null
                             // removes the whole block.
-                            sReplace += sEndScan;
+                            sReplace += sRecord;
                             // Field lookups inside the block look in the first record, so removing
                             // each record after its pass lets the next pass see the next record.
                             // ChildNodes[0] is taken to be the root element. @COUNT inside the
@@ -387,7 +386,7 @@ namespace VELMEVIK
             return sPattern;
         }
 
-        private static int CreateRtfFile(StreamWriter sr, string sPatternIn, XmlNode xml, ref int rowNum, ref string sErr)
+        private static int CreateRtfFile(StreamWriter sw, string sPatternIn, XmlNode xml, ref int rowNum, ref string sErr)
         {
             StringBuilder sPattern = new StringBuilder(sPatternIn);
             if (sPattern.Length == 0)
@@ -401,13 +400,13 @@ namespace VELMEVIK
             {
                 // curpos still marks the end of the previous tag. It is kept so the literal text
                 // between that tag and this one can be written.
-                int curpos1 = curpos;
+                int prevPos = curpos;
                 curpos = FastIndexOf(sPattern, "*~", i + 1, false);
                 // An unterminated "~*" stops processing, and the rest of the pattern from the end
                 // of the previous tag is written unchanged.
                 if (curpos <= 0)
                 {
-                    curpos = curpos1;
+                    curpos = prevPos;
                     break;
                 }
 
@@ -455,11 +454,11 @@ namespace VELMEVIK
                     XmlNodeList textNodeList = xmlClone.SelectNodes("/NewDataSet/" + sRowName);
                     if (textNodeList != null)
                     {
-                        sr.Write(SubStringBuilder(sPattern, curpos1, i - curpos1));
+                        sw.Write(SubStringBuilder(sPattern, prevPos, i - prevPos));
                         for (j = 0; j < textNodeList.Count; j++)
                         {
                             XmlNode xn = textNodeList[j];
-                            int res = CreateRtfFile(sr, sSubPattern.ToString(), xmlClone, ref rowNum, ref sErr);
+                            int res = CreateRtfFile(sw, sSubPattern.ToString(), xmlClone, ref rowNum, ref sErr);
                             if (res < 0) return -1;
                             // As in the in-memory version, the rendered record is removed so the
                             // next pass's first-record lookups hit the following record. The
@@ -475,7 +474,7 @@ namespace VELMEVIK
                         {
                             XmlDocument xmlCloneEmpty = new XmlDocument();
                             xmlCloneEmpty.LoadXml("<NewDataSet />");
-                            int res = CreateRtfFile(sr, sSubPattern.ToString(), xmlCloneEmpty, ref rowNum, ref sErr);
+                            int res = CreateRtfFile(sw, sSubPattern.ToString(), xmlCloneEmpty, ref rowNum, ref sErr);
                             if (res < 0) return -1;
                         }
 
@@ -534,14 +533,14 @@ namespace VELMEVIK
                     }
                     // Literal text since the previous tag goes out first, then the value. A null
                     // value appends nothing.
-                    sr.Write(SubStringBuilder(sPattern, curpos1, i - curpos1).ToString() + sResult);
+                    sw.Write(SubStringBuilder(sPattern, prevPos, i - prevPos).ToString() + sResult);
                     // curpos points at the closing "*~", so skip its two characters.
                     curpos += 2;
                 }
 
                 i = FastIndexOf(sPattern, "~*", curpos, false);
             }
-            sr.Write(SubStringBuilder(sPattern, curpos, sPattern.Length - curpos));
+            sw.Write(SubStringBuilder(sPattern, curpos, sPattern.Length - curpos));
             return 1;
         }
 
@@ -552,14 +551,14 @@ namespace VELMEVIK
 
             try
             {
-                RegistryKey key = Registry.LocalMachine;
-                RegistryKey key1 = key.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\" + aKey);
+                RegistryKey root = Registry.LocalMachine;
+                RegistryKey subKey = root.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\" + aKey);
                 // A missing key or "Path" value throws here and falls through to the next lookup.
                 // An empty value returns "".
-                string sPath = key1.GetValue("Path").ToString();
+                string sPath = subKey.GetValue("Path").ToString();
                 if (sPath.Length > 0)
                     s = sPath + (sPath[sPath.Length - 1] == '\\' ? "" : @"\") + aKey;
-                key1.Close();
+                subKey.Close();
             }
             catch
             {
@@ -571,16 +570,16 @@ namespace VELMEVIK
             res = 0;
             try
             {
-                RegistryKey key = Registry.LocalMachine;
-                RegistryKey key1 = key.OpenSubKey(@"Software\Classes\Applications\" + aKey + @"\shell\edit\command");
-                string sCommand = key1.GetValue("", "").ToString();
+                RegistryKey root = Registry.LocalMachine;
+                RegistryKey subKey = root.OpenSubKey(@"Software\Classes\Applications\" + aKey + @"\shell\edit\command");
+                string sCommand = subKey.GetValue("", "").ToString();
                 if (sCommand.Length > 0)
                 {
                     int i = sCommand.IndexOf('/');
                     // Cuts the slash and the character before it: "app.exe /e" gives "app.exe".
                     s = i > 0 ? sCommand.Substring(0, i - 1) : sCommand;
                 }
-                key1.Close();
+                subKey.Close();
             }
             catch
             {
@@ -592,16 +591,16 @@ namespace VELMEVIK
 
             try
             {
-                RegistryKey key = Registry.ClassesRoot;
+                RegistryKey root = Registry.ClassesRoot;
                 // другой ключ для других ОС Windows
-                RegistryKey key1 = key.OpenSubKey("Applications\\" + aKey + @"\shell\edit\command");
-                string sCommand = key1.GetValue("", "").ToString();
+                RegistryKey subKey = root.OpenSubKey("Applications\\" + aKey + @"\shell\edit\command");
+                string sCommand = subKey.GetValue("", "").ToString();
                 if (sCommand.Length > 0)
                 {
                     int i = sCommand.IndexOf('/');
                     s = i > 0 ? sCommand.Substring(0, i - 1) : sCommand;
                 }
-                key1.Close();
+                subKey.Close();
             }
             catch
             {
