@@ -13,7 +13,7 @@ namespace CaltaBex
         #region ===========Properties
 
         private delegate void ResetPosition();
-        private ResetPosition myDelegate;
+        private ResetPosition _resetPosition;
         public bool IgnoreCase { get { return _ignoreCase; } set { _ignoreCase = value; } }
         public string AddEmtyItems { get { return _addEmtyItems; } set { _addEmtyItems = value; } }
         public string AddSpecItems { get { return _addSpecItems; } set { _addSpecItems = value; } }
@@ -171,7 +171,7 @@ namespace CaltaBex
 
 
             ResumeLayout();
-            myDelegate = InnerResetPosition;
+            _resetPosition = InnerResetPosition;
         }
 
         protected override void Dispose(bool disposing)
@@ -286,16 +286,16 @@ namespace CaltaBex
             // Loading replaces everything. The optional empty item and the special item always
             // come first, in that order, so the empty item, when present, is index 0.
             RemoveAllItems();
-            int cou = 0;
+            int extraItems = 0;
             if (_addEmtyItems != "")
-                cou++;
+                extraItems++;
             if (_addSpecItems != "")
-                cou++;
+                extraItems++;
 
             // The arrays are sized for every row plus the extra items. Rows skipped for nulls or
             // for ActualForInput leave unused null slots at the end.
-            _arrID = new string[dtVoc.Rows.Count + cou];
-            _arrText = new string[dtVoc.Rows.Count + cou];
+            _arrID = new string[dtVoc.Rows.Count + extraItems];
+            _arrText = new string[dtVoc.Rows.Count + extraItems];
             //------------ Добавляем пустой элемент
             if (_addEmtyItems != "")
                 AddNewElem(" ", AddEmtyItems);
@@ -326,13 +326,13 @@ namespace CaltaBex
         {
             if (Items.Count == 0)
             {
-                int cou = 0;
+                int extraItems = 0;
                 if (_addEmtyItems != "")
-                    cou++;
+                    extraItems++;
                 if (_addSpecItems != "")
-                    cou++;
-                _arrID = new string[1 + cou];
-                _arrText = new string[1 + cou];
+                    extraItems++;
+                _arrID = new string[1 + extraItems];
+                _arrText = new string[1 + extraItems];
                 //------------ Добавляем пустой элемент
                 if (_addEmtyItems != "")
                     AddNewElem(" ", AddEmtyItems);
@@ -612,21 +612,21 @@ namespace CaltaBex
             {
                 _arrID = new string[Items.Count];
                 _arrText = new string[Items.Count];
-                for (int i1 = 0; i1 < Items.Count; i1++)
+                for (int i = 0; i < Items.Count; i++)
                 {
-                    string[] d = { Divider };
-                    string[] f = Items[i1].ToString().Split(d, StringSplitOptions.None);
-                    if (f.Length > 1)
+                    string[] separators = { Divider };
+                    string[] parts = Items[i].ToString().Split(separators, StringSplitOptions.None);
+                    if (parts.Length > 1)
                     {
                         if (_comboType == WorkTypes.ValueText)
                         {
-                            _arrID[i1] = f[0];
-                            _arrText[i1] = f[1];
+                            _arrID[i] = parts[0];
+                            _arrText[i] = parts[1];
                         }
                         else
                         {
-                            _arrID[i1] = f[1];
-                            _arrText[i1] = f[0];
+                            _arrID[i] = parts[1];
+                            _arrText[i] = parts[0];
                         }
 
                     }
@@ -680,10 +680,10 @@ namespace CaltaBex
                 }
                 else
                 {
-                    string[] d = { _sDiv };
+                    string[] separators = { _sDiv };
                     // More than one part means the divider has been typed, so the text after it is
                     // matched against the second half of an entry.
-                    string[] arr = sNow.Split(d, StringSplitOptions.None);
+                    string[] arr = sNow.Split(separators, StringSplitOptions.None);
                     int newSelectedLine = -1;
                     if (arr.Length > 1)
                     {
@@ -948,7 +948,7 @@ namespace CaltaBex
             {
                 // Invoke fails if the control was disposed during the wait. That failure is
                 // ignored.
-                Invoke(myDelegate);
+                Invoke(_resetPosition);
             }
             catch
             { }
