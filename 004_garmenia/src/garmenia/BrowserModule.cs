@@ -98,12 +98,12 @@ namespace garmenia
             if (Controls.Count == 0) return;
 
             // ReSharper disable once PossibleLossOfFraction
-            float x = baseFont - Controls[0].Font.Size;
+            float delta = baseFont - Controls[0].Font.Size;
 
             foreach (Control cntr in Controls)
             {
                 if (!Equals(cntr.Font.Size, baseFont))
-                    cntr.Font = new Font(cntr.Font.FontFamily, cntr.Font.Size + x);
+                    cntr.Font = new Font(cntr.Font.FontFamily, cntr.Font.Size + delta);
             }
         }
 
